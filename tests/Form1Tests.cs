@@ -12,11 +12,15 @@ namespace HotFix.Tests
 
         private readonly string tokenFile = Path.GetTempFileName();
         private readonly Form1 form;
+        private readonly ListBox list;
+        private readonly Button apply;
 
         public Form1Tests()
         {
             Environment.SetEnvironmentVariable("ACOSPKCS11_TOKENS", tokenFile);
             form = new Form1();
+            list = (ListBox)form.Controls.Find("listbox_TokenList", true)[0];
+            apply = (Button)form.Controls.Find("button_ApplyHotFix", true)[0];
         }
 
         public void Dispose()
@@ -25,9 +29,11 @@ namespace HotFix.Tests
             File.Delete(tokenFile);
         }
 
-        private T Find<T>(string name) where T : Control
+        private void ShowWithTwoTokens()
         {
-            return (T)form.Controls.Find(name, true)[0];
+            File.WriteAllText(tokenFile, "3 First Token\n12 Second Token\n");
+            form.Show();
+            WaitFor(() => list.Items.Count == 2);
         }
 
         private static void WaitFor(Func<bool> condition)
@@ -79,19 +85,14 @@ namespace HotFix.Tests
 
             Assert.Equal("HotFix", form.Text);
             Assert.NotNull(form.Icon);
-            Assert.Equal("Select Token", Find<GroupBox>("groupBox1").Text);
-            Assert.False(Find<Button>("button_ApplyHotFix").Enabled);
+            Assert.Equal("Select Token", form.Controls.Find("groupBox1", true)[0].Text);
+            Assert.False(apply.Enabled);
         }
 
         [Fact]
         public void TokenList_FollowsTokensPluggedAndPulled()
         {
-            ListBox list = Find<ListBox>("listbox_TokenList");
-            Button apply = Find<Button>("button_ApplyHotFix");
-            File.WriteAllText(tokenFile, "3 First Token\n12 Second Token\n");
-            form.Show();
-
-            WaitFor(() => list.Items.Count == 2);
+            ShowWithTwoTokens();
             Assert.Equal("SlotID #3 : First Token", list.Items[0].ToString().TrimEnd());
             Assert.Equal("SlotID #12 : Second Token", list.Items[1].ToString().TrimEnd());
             Assert.Equal(0, list.SelectedIndex);
@@ -109,11 +110,7 @@ namespace HotFix.Tests
         [Fact]
         public void ApplyHotFix_ResetsSelectedSlotOrReportsFailure()
         {
-            ListBox list = Find<ListBox>("listbox_TokenList");
-            Button apply = Find<Button>("button_ApplyHotFix");
-            File.WriteAllText(tokenFile, "3 First Token\n12 Second Token\n");
-            form.Show();
-            WaitFor(() => list.Items.Count == 2);
+            ShowWithTwoTokens();
             list.SelectedIndex = 1;
 
             Assert.Equal("HotFix is Successful.", ClickForMessage(apply));
