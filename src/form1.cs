@@ -215,7 +215,7 @@ namespace HotFix
             button_ApplyHotFix.Enabled = false;
             // The timer compares each slot count against this, so a value other than the real
             // count makes the first tick fill the list.
-            Current_SlotNumber = 20;
+            Current_SlotNumber = ulong.MaxValue;
             timer_RefreshList.Start();
         }
 
@@ -238,11 +238,15 @@ namespace HotFix
                 listbox_TokenList.Items.Clear();
                 Current_SlotNumber = pslot_count;
 
-                // Holds at most 20 slot IDs.
-                uint[] pslot_list= new uint[20];      
+                // Holds as many slot IDs as the count passed in says.
+                uint[] pslot_list= new uint[pslot_count];      
 
                 if(C_GetSlotList(TokenPresent, pslot_list, out pslot_count) != 0)
+                {
+                    // No count matches this, so the next tick rebuilds the list.
+                    Current_SlotNumber = ulong.MaxValue;
                     return; 
+                }
  
 
                 for(uint i=0; i<pslot_count; i++)
@@ -267,13 +271,13 @@ namespace HotFix
                 }
                 
                 //Set for default highlight
-                if(Current_SlotNumber!=0)
+                if(listbox_TokenList.Items.Count!=0)
                     listbox_TokenList.SetSelected(0, true);  
             }
             
             // Apply is enabled whenever at least one token is listed, and the first entry is then
             // selected.
-            if(Current_SlotNumber == 0) 
+            if(listbox_TokenList.Items.Count == 0) 
                 button_ApplyHotFix.Enabled = false;
             else 
                 button_ApplyHotFix.Enabled = true;

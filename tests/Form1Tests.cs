@@ -108,6 +108,21 @@ namespace HotFix.Tests
         }
 
         [Fact]
+        public void TokenList_ListsTwentyAndMoreTokens()
+        {
+            string tokens = "";
+            for (int slot = 1; slot <= 20; slot++)
+                tokens += slot + " Token\n";
+            File.WriteAllText(tokenFile, tokens);
+            form.Show();
+            WaitFor(() => list.Items.Count == 20);
+
+            File.WriteAllText(tokenFile, tokens + "21 Token\n");
+            WaitFor(() => list.Items.Count == 21);
+            Assert.Equal("SlotID #21 : Token", list.Items[20].ToString().TrimEnd());
+        }
+
+        [Fact]
         public void ApplyHotFix_ResetsSelectedSlotOrReportsFailure()
         {
             ShowWithTwoTokens();
