@@ -16,9 +16,9 @@ namespace HotFix
         private System.Windows.Forms.Button button_ApplyHotFix;
         private System.Windows.Forms.Timer timer_RefreshList;
         /// <summary>
-        /// Holds the last slot count seen by the timer, not a slot ID.
+        /// Holds the last slot count seen by the timer.
         /// </summary>
-        private ulong Current_SlotNumber;
+        private ulong Current_SlotCount;
      
         #region Structures
         [StructLayout(LayoutKind.Sequential)]
@@ -215,7 +215,7 @@ namespace HotFix
             button_ApplyHotFix.Enabled = false;
             // The timer compares each slot count against this, so a value other than the real
             // count makes the first tick fill the list.
-            Current_SlotNumber = ulong.MaxValue;
+            Current_SlotCount = ulong.MaxValue;
             timer_RefreshList.Start();
         }
 
@@ -231,12 +231,12 @@ namespace HotFix
                 return;
 
             //Token Change 
-            if(pslot_count != Current_SlotNumber)
+            if(pslot_count != Current_SlotCount)
             {
                 // The list is rebuilt only when the slot count changes; a swap that keeps the
                 // count the same leaves it as it was.
                 listbox_TokenList.Items.Clear();
-                Current_SlotNumber = pslot_count;
+                Current_SlotCount = pslot_count;
 
                 // Holds as many slot IDs as the count passed in says.
                 uint[] pslot_list= new uint[pslot_count];      
@@ -244,7 +244,7 @@ namespace HotFix
                 if(C_GetSlotList(TokenPresent, pslot_list, out pslot_count) != 0)
                 {
                     // No count matches this, so the next tick rebuilds the list.
-                    Current_SlotNumber = ulong.MaxValue;
+                    Current_SlotCount = ulong.MaxValue;
                     return; 
                 }
  
