@@ -262,7 +262,7 @@ namespace HotFix
                             c[j] = (char)token_info.label[j];
 
                         string Token_label= new string(c);
-                        // Button_ApplyHotFix_Click parses the slot ID back out of this text,
+                        // button_ApplyHotFix_Click parses the slot ID back out of this text,
                         // between '#' and the next space, so keep the "SlotID #<id> : " format in
                         // step with it.
                         Token_label = "SlotID #"+ pslot_list[i].ToString() +" : "+ Token_label;
